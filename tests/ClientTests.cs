@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -146,10 +147,10 @@ namespace GarraRoGuanJia.Tests
             {
                 Start("");
                 Environment.SetEnvironmentVariable("WEBVIEW2_PRINTER_DIR", null);
-                Func<string> box = Ui.AnswerMessage(DialogResult.OK);
+                List<string> box = Ui.AnswerMessages(DialogResult.OK);
                 Core.PostMessageFromPage("silent-print");
-                Ui.Until(() => box() != null);
-                Assert.Contains("静默打印未完成，状态：PrinterUnavailable", box());
+                Ui.Until(() => box.Count > 0);
+                Assert.Contains("静默打印未完成，状态：PrinterUnavailable", box[0]);
                 Assert.Equal("打印未完成（PrinterUnavailable）", Status);
             });
         }
@@ -190,9 +191,9 @@ namespace GarraRoGuanJia.Tests
                 string doc = Path.Combine(site, "order.xyz");
                 File.WriteAllText(doc, "x");
                 Ui.AnswerFile(doc);
-                Func<string> box = Ui.AnswerMessage(DialogResult.No);
+                List<string> box = Ui.AnswerMessages(DialogResult.No);
                 file.DropDownItems[0].PerformClick();
-                Ui.Until(() => box() != null || Status.StartsWith("已交给系统程序打印"));
+                Ui.Until(() => box.Count > 0 || Status.StartsWith("已交给系统程序打印"));
                 Assert.Contains("小票 001", Web.Text);
             });
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -73,19 +74,19 @@ namespace GarraRoGuanJia.Tests
             return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, args);
         }
 
-        // Answers the next message box with the given button and returns its text; the box is
-        // answered from a timer, which keeps running inside the box's modal loop.
-        public static Func<string> AnswerMessage(DialogResult answer)
+        // Answers the next message boxes in turn with the given buttons and collects their texts;
+        // they are answered from a timer, which keeps running inside a box's modal loop.
+        public static List<string> AnswerMessages(params DialogResult[] answers)
         {
-            string text = null;
-            OnModal("MessageBoxForm", f => { text = (string)Field(f, "msgbox_text"); f.DialogResult = answer; });
-            return () => text;
+            List<string> texts = new List<string>();
+            OnModal("MessageBoxForm", answers.Length, f => { texts.Add((string)Field(f, "msgbox_text")); f.DialogResult = answers[texts.Count - 1]; });
+            return texts;
         }
 
         // Picks the given file in the next open-file dialog.
         public static void AnswerFile(string path)
         {
-            OnModal("DialogForm", f =>
+            OnModal("DialogForm", 1, f =>
             {
                 object dialog = Field(f, "owner");
                 ((ComboBox)Field(dialog, "fileNameComboBox")).Text = path;
@@ -93,14 +94,16 @@ namespace GarraRoGuanJia.Tests
             });
         }
 
-        static void OnModal(string typeName, Action<Form> answer)
+        static void OnModal(string typeName, int count, Action<Form> answer)
         {
+            HashSet<Form> seen = new HashSet<Form>();
             System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 100 };
             t.Tick += (s, e) =>
             {
-                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name == typeName && x.Visible);
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name == typeName && x.Visible && !seen.Contains(x));
                 if (f == null) return;
-                t.Stop();
+                seen.Add(f);
+                if (seen.Count == count) t.Stop();
                 answer(f);
             };
             t.Start();
