@@ -75,9 +75,9 @@ namespace GarraRoGuanJia.Tests
                 int port = ((IPEndPoint)l.LocalEndpoint).Port;
                 l.Stop();
                 Start("", "http://127.0.0.1:" + port + "/login.php");
+                Ui.Until(() => Web.Text.Contains("错误代码"));
                 int completed = 0;
                 Core.NavigationCompleted += (s, e) => completed++;
-                Ui.Until(() => Web.Text.Contains("错误代码"));
                 Assert.Contains("错误代码：CannotConnect", Web.Text);
                 Assert.Contains("重新连接", Web.Text);
                 Assert.Equal("无法连接服务器 - 足云管家", form.Text);

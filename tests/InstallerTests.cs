@@ -84,7 +84,7 @@ namespace GarraRoGuanJia.Tests
 
             Run(Path.Combine(Dir, "uninstall.exe"), "/uninstall", "/silent");
             Assert.Null(Value(Cfg.UninstallKey, "DisplayName"));
-            Ui.Until(() => !Directory.Exists(Dir), 15000);
+            Ui.Run(() => Ui.Until(() => !Directory.Exists(Dir), 15000));
         }
 
         [Fact]
@@ -177,6 +177,8 @@ namespace GarraRoGuanJia.Tests
                 Button install; Label status;
                 SetupForm f = Window(out install, out status);
                 Assert.Equal("足云管家 安装程序", ((Label)Ui.Field(f, "lblTitle")).Text);
+                Assert.Contains(f.Controls.OfType<Label>(), l => l.Text.EndsWith("系统 Windows 10 · " + Cfg.ArchText + " · 将自动安装 WebView2"));
+                Assert.Equal(Cfg.InstallDir, ((Label)Ui.Field(f, "lblPath")).Text);
                 List<string> box = Ui.AnswerMessages(DialogResult.OK);
                 install.PerformClick();
                 Ui.Until(() => box.Count > 0 && install.Enabled);
@@ -196,6 +198,7 @@ namespace GarraRoGuanJia.Tests
 
                 f = Window(out install, out status);
                 Assert.Equal("足云管家 安装程序（升级）", ((Label)Ui.Field(f, "lblTitle")).Text);
+                Assert.Contains(f.Controls.OfType<Label>(), l => l.Text.EndsWith("WebView2 已就绪（1.0.0.0）"));
             });
         }
 
