@@ -41,14 +41,16 @@ namespace GarraRoGuanJia.Tests
         string Dir { get { return Path.Combine(home, ".local/share/Programs/GarraRoGuanJia"); } }
 
         // Starts an installer exe the way the README does, in this test's own home folder.
-        void Run(string exe, params string[] args)
+        Process Run(string exe, params string[] args)
         {
             if (!Directory.Exists(Path.Combine(home, "registry"))) Copy(machineStore, Path.Combine(home, "registry"));
             ProcessStartInfo p = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args)) { UseShellExecute = false };
             p.EnvironmentVariables["HOME"] = home;
             p.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local/share");
             p.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(home, "registry");
-            using (Process proc = Process.Start(p)) proc.WaitForExit(120000);
+            Process proc = Process.Start(p);
+            if (!exe.EndsWith("足云管家.exe")) proc.WaitForExit(120000);
+            return proc;
         }
 
         void RunInstaller(params string[] args) { Run(typeof(Cfg).Assembly.Location, args); }
@@ -81,6 +83,12 @@ namespace GarraRoGuanJia.Tests
             long bytes = Directory.GetFiles(Dir).Sum(f => new FileInfo(f).Length);
             Assert.Equal((bytes / 1024).ToString(), Value(Cfg.UninstallKey, "EstimatedSize"));
             Assert.Equal("1.0.0.0", Value(EdgeKey, "pv"));
+
+            using (Process client = Run(Path.Combine(Dir, "足云管家.exe")))
+            {
+                Ui.Run(() => Ui.Until(() => File.Exists(Path.Combine(Dir, "config.ini"))));
+                client.Kill();
+            }
 
             Run(Path.Combine(Dir, "uninstall.exe"), "/uninstall", "/silent");
             Assert.Null(Value(Cfg.UninstallKey, "DisplayName"));

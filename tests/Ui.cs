@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -20,8 +21,19 @@ namespace GarraRoGuanJia.Tests
     {
         static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
 
+        [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+
         static Ui()
         {
+            // Windows Forms opens the X display once for the whole run: wait until it takes a
+            // connection, so that a display still starting up does not fail every test.
+            for (int i = 0; Environment.OSVersion.Platform == PlatformID.Unix && i < 100; i++)
+            {
+                IntPtr d = XOpenDisplay(IntPtr.Zero);
+                if (d != IntPtr.Zero) { XCloseDisplay(d); break; }
+                Thread.Sleep(100);
+            }
             Thread t = new Thread(() => { foreach (Action a in work.GetConsumingEnumerable()) a(); });
             t.SetApartmentState(ApartmentState.STA);
             t.IsBackground = true;
