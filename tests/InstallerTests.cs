@@ -40,25 +40,33 @@ namespace GarraRoGuanJia.Tests
 
         string Dir { get { return Path.Combine(home, ".local/share/Programs/GarraRoGuanJia"); } }
 
-        // Starts an installer exe the way the README does, in this test's own home folder.
-        Process Run(string exe, params string[] args)
+        // Starts an installed or built exe the way the README does, in this test's own home folder.
+        Process Start(string exe, params string[] args)
         {
             if (!Directory.Exists(Path.Combine(home, "registry"))) Copy(machineStore, Path.Combine(home, "registry"));
             ProcessStartInfo p = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args)) { UseShellExecute = false };
             p.EnvironmentVariables["HOME"] = home;
             p.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local/share");
             p.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(home, "registry");
-            Process proc = Process.Start(p);
-            if (!exe.EndsWith("足云管家.exe")) proc.WaitForExit(120000);
-            return proc;
+            return Process.Start(p);
+        }
+
+        void Run(string exe, params string[] args)
+        {
+            using (Process proc = Start(exe, args)) proc.WaitForExit(120000);
         }
 
         void RunInstaller(params string[] args) { Run(typeof(Cfg).Assembly.Location, args); }
 
-        // Values of a key in this test's Mono user registry, by name.
+        // The file that holds a key's values in this test's Mono user registry.
+        string ValuesFile(string key)
+        {
+            return Path.Combine(home, ".mono/registry/CurrentUser", key.Replace('\\', '/').ToLowerInvariant(), "values.xml");
+        }
+
         string Value(string key, string name)
         {
-            string f = Path.Combine(home, ".mono/registry/CurrentUser", key.Replace('\\', '/').ToLowerInvariant(), "values.xml");
+            string f = ValuesFile(key);
             if (!File.Exists(f)) return null;
             XElement v = XDocument.Load(f).Root.Elements("value").FirstOrDefault(e => (string)e.Attribute("name") == name);
             return v == null ? null : v.Value;
@@ -66,7 +74,7 @@ namespace GarraRoGuanJia.Tests
 
         void SetPv(string pv)
         {
-            string f = Path.Combine(home, ".mono/registry/CurrentUser", EdgeKey.Replace('\\', '/').ToLowerInvariant(), "values.xml");
+            string f = ValuesFile(EdgeKey);
             Directory.CreateDirectory(Path.GetDirectoryName(f));
             File.WriteAllText(f, "<values><value name=\"pv\" type=\"string\">" + pv + "</value></values>");
         }
@@ -84,7 +92,7 @@ namespace GarraRoGuanJia.Tests
             Assert.Equal((bytes / 1024).ToString(), Value(Cfg.UninstallKey, "EstimatedSize"));
             Assert.Equal("1.0.0.0", Value(EdgeKey, "pv"));
 
-            using (Process client = Run(Path.Combine(Dir, "足云管家.exe")))
+            using (Process client = Start(Path.Combine(Dir, "足云管家.exe")))
             {
                 Ui.Run(() => Ui.Until(() => File.Exists(Path.Combine(Dir, "config.ini"))));
                 client.Kill();
