@@ -95,9 +95,11 @@ namespace GarraRoGuanJia.Tests
             return texts;
         }
 
-        // Picks the given file in the next open-file dialog.
+        // Picks the given file in the next open-file dialog. Mono's dialog refuses a typed path
+        // while it shows its Desktop and that folder does not exist.
         public static void AnswerFile(string path)
         {
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
             OnModal("DialogForm", 1, f =>
             {
                 object dialog = Field(f, "owner");
