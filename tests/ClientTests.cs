@@ -60,8 +60,16 @@ namespace GarraRoGuanJia.Tests
                 Assert.Equal("收银台 - 足云管家", form.Text);
                 Assert.Contains("今日订单", Web.Text);
                 Assert.Equal("已就绪 | 静默打印", Status);
+                // A page still loading (a server that never answers) is cancelled by the next one,
+                // which then shows; a cancel is not offline.
+                TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+                l.Start();
+                Core.Navigate("http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port + "/slow");
                 Go(Url(Path.Combine(site, "b.html")));
+                Ui.Pump(300);
+                l.Stop();
                 Assert.Equal("足云管家 会员", form.Text);
+                Assert.Equal("已就绪 | 静默打印", Status);
             });
         }
 

@@ -50,7 +50,7 @@ namespace GarraRoGuanJia.Tests
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
                 done.Set();
             });
-            done.Wait();
+            Assert.True(done.Wait(60000), "the UI thread did not finish");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 

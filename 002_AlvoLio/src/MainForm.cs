@@ -231,6 +231,12 @@ namespace AlvoLio {
         private void Core_NavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e) {
             UpdateNavButtons();
             if (!e.IsSuccess) {
+                // A navigation replaced by a newer one ends as OperationCanceled and a download
+                // ends as ConnectionAborted; neither means offline, so the page stays as it is.
+                if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled ||
+                    e.WebErrorStatus == CoreWebView2WebErrorStatus.ConnectionAborted) return;
+                // A file that failed to load is not printed by the next page that loads.
+                pendingPrint = false;
                 // A failed navigation shows the offline page at most once until the next
                 // NavigationStarting. Without this flag a failure of the offline page itself would
                 // loop into ShowOfflinePage again.

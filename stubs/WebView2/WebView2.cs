@@ -20,7 +20,7 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2PrintStatus { Succeeded, PrinterUnavailable, OtherError }
     public enum CoreWebView2PrintDialogKind { Browser, System }
     public enum CoreWebView2PermissionState { Default, Allow, Deny }
-    public enum CoreWebView2WebErrorStatus { Unknown, CannotConnect, HostNameNotResolved }
+    public enum CoreWebView2WebErrorStatus { Unknown, CannotConnect, HostNameNotResolved, ConnectionAborted, OperationCanceled }
 
     public class CoreWebView2EnvironmentOptions
     {
@@ -97,7 +97,8 @@ namespace Microsoft.Web.WebView2.Core
         readonly SynchronizationContext ui;
         readonly List<Doc> history = new List<Doc>();
         readonly List<string> scripts = new List<string>();
-        int index = -1, printed;
+        int index = -1, printed, started;
+        bool loading;
         Doc current;
 
         internal CoreWebView2(WinForms.WebView2 view, CoreWebView2Environment environment)
@@ -137,7 +138,11 @@ namespace Microsoft.Web.WebView2.Core
         // back to it after Navigate has returned. target is the history index, -1 for a new entry.
         void Go(Doc entry, int target)
         {
+            int id = ++started;
             NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs());
+            // A navigation that is still loading is cancelled by the new one; its result is dropped.
+            if (loading) ui.Post(_ => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled }), null);
+            loading = true;
             Task.Run(() =>
             {
                 Doc doc = new Doc { Url = entry.Url, Html = entry.Html, IsHtml = entry.Html != null };
@@ -151,7 +156,7 @@ namespace Microsoft.Web.WebView2.Core
                         : CoreWebView2WebErrorStatus.Unknown;
                 }
                 catch (Exception) { result.IsSuccess = false; }
-                ui.Post(_ => Finish(entry, doc, target, result), null);
+                ui.Post(_ => { if (id == started) Finish(entry, doc, target, result); }, null);
             });
         }
 
@@ -183,9 +188,11 @@ namespace Microsoft.Web.WebView2.Core
 
         void Finish(Doc entry, Doc doc, int target, CoreWebView2NavigationCompletedEventArgs result)
         {
+            loading = false;
             if (result.IsSuccess && doc.Attachment != null)
             {
-                // A download leaves the document as it is; the body goes where the handler says.
+                // A download leaves the document as it is; the body goes where the handler says,
+                // and the navigation ends as aborted.
                 CoreWebView2DownloadStartingEventArgs d = new CoreWebView2DownloadStartingEventArgs
                 {
                     ResultFilePath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Downloads", Path.GetFileName(doc.Attachment))
@@ -193,7 +200,8 @@ namespace Microsoft.Web.WebView2.Core
                 DownloadStarting?.Invoke(this, d);
                 Directory.CreateDirectory(Path.GetDirectoryName(d.ResultFilePath));
                 File.WriteAllBytes(d.ResultFilePath, doc.Body);
-                return;
+                result.IsSuccess = false;
+                result.WebErrorStatus = CoreWebView2WebErrorStatus.ConnectionAborted;
             }
             if (result.IsSuccess)
             {
