@@ -35,13 +35,17 @@ namespace BrinoNix
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Microsoft\EdgeWebView\Application")
                 };
                 // The Application folder is a fallback for when the registry has no usable pv. The
-                // name of the first subfolder found is returned as the version, without checking
-                // its format.
+                // name of the first subfolder that reads as a version number is returned; other
+                // folders, such as ones left after an uninstall, are passed over.
                 foreach (string r in roots)
                 {
                     if (!Directory.Exists(r)) continue;
                     string[] subs = Directory.GetDirectories(r);
-                    if (subs.Length > 0) return Path.GetFileName(subs[0]);
+                    foreach (string d in subs)
+                    {
+                        Version ver;
+                        if (Version.TryParse(Path.GetFileName(d), out ver)) return Path.GetFileName(d);
+                    }
                 }
             }
             catch { }
@@ -77,7 +81,9 @@ namespace BrinoNix
             string extracted = tmp;
             if (extracted == null)
             {
-                extracted = ExtractEmbedded();
+                string extractError;
+                extracted = ExtractEmbedded(out extractError);
+                if (extractError != null) return extractError;
                 if (extracted == null) return "安装包内未包含 WebView2 运行环境安装程序（WEBVIEW2SETUP 资源缺失）。";
             }
             if (report != null) report(5, "正在安装 WebView2 运行环境（可能弹出「用户账户控制」，请点“是”授权）...");
@@ -159,8 +165,9 @@ namespace BrinoNix
             catch { }
             return null;
         }
-        static string ExtractEmbedded()
+        static string ExtractEmbedded(out string error)
         {
+            error = null;
             try
             {
                 Assembly a = Assembly.GetExecutingAssembly();
@@ -179,7 +186,11 @@ namespace BrinoNix
                     return dest;
                 }
             }
-            catch { return null; }
+            catch (Exception ex)
+            {
+                error = "无法释放 WebView2 运行环境安装程序：" + ex.Message;
+                return null;
+            }
         }
     }
 }
