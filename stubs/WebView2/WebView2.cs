@@ -1,5 +1,5 @@
 // Stand-in for the WebView2 control and runtime (a Microsoft Edge browser engine) and the printer
-// behind it, which can't run here. It holds only what 002_AlvoLio's MainForm calls, plus the page's
+// behind it, which can't run here. It holds only what AlvoLio's MainForm calls, plus the page's
 // own actions (PostMessageFromPage, RequestNewWindowFromPage, RequestPermissionFromPage), since no
 // script runs here. Documents are loaded from file: and http(s): addresses and shown as plain text;
 // printing writes the document into the folder that WEBVIEW2_PRINTER_DIR names.

@@ -1,5 +1,5 @@
 // Stand-in for Microsoft's WebView2 runtime setup (MicrosoftEdgeWebView2Setup.exe), which can't be had
-// here. On "/silent /install" it records the runtime as installed where 001_BrinoNix's Wv2 looks for
+// here. On "/silent /install" it records the runtime as installed where BrinoNix's Wv2 looks for
 // it, the value pv under HKCU\SOFTWARE\Microsoft\EdgeUpdate\Clients\{F3017226-...}, and exits 0.
 using System;
 using Microsoft.Win32;
