@@ -125,15 +125,15 @@ namespace BrinoNix
 
         public static void RegisterUninstall(string dir)
         {
-            // Despite the name, this adds up bytes. It is divided by 1024 below because
-            // EstimatedSize is in KB, so 5,242,880 bytes becomes 5120.
-            long kb = 0;
+            // EstimatedSize is in KB, so the byte total is divided by 1024 below: 5,242,880 bytes
+            // becomes 5120.
+            long bytes = 0;
             try
             {
                 string[] files = Directory.GetFiles(dir, "*", SearchOption.AllDirectories);
                 foreach (string f in files)
                 {
-                    try { kb += new FileInfo(f).Length; } catch { }
+                    try { bytes += new FileInfo(f).Length; } catch { }
                 }
             }
             catch { }
@@ -151,7 +151,7 @@ namespace BrinoNix
                 k.SetValue("UninstallString", "\"" + Path.Combine(dir, "uninstall.exe") + "\" /uninstall", RegistryValueKind.String);
                 k.SetValue("NoModify", 1, RegistryValueKind.DWord);
                 k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
-                k.SetValue("EstimatedSize", (int)(kb / 1024), RegistryValueKind.DWord);
+                k.SetValue("EstimatedSize", (int)(bytes / 1024), RegistryValueKind.DWord);
             }
         }
 

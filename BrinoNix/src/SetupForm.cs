@@ -37,12 +37,9 @@ namespace BrinoNix
 
             // The existing main exe marks this run as an upgrade, which only changes the title and
             // description text.
-            bool was = File.Exists(Cfg.AppPath);
+            bool upgrading = File.Exists(Cfg.AppPath);
 
             // 标题区（左侧放安装程序自身的图标）
-            Label iconHolder = new Label();
-            iconHolder.Text = "";
-            iconHolder.Bounds = new Rectangle(22, 20, 1, 1);
             PictureBox pic = new PictureBox();
             pic.Bounds = new Rectangle(22, 20, 48, 48);
             pic.SizeMode = PictureBoxSizeMode.Zoom;
@@ -54,7 +51,7 @@ namespace BrinoNix
             Controls.Add(pic);
 
             lblTitle = new Label();
-            lblTitle.Text = was ? "足云管家 安装程序（升级）" : "足云管家 安装程序";
+            lblTitle.Text = upgrading ? "足云管家 安装程序（升级）" : "足云管家 安装程序";
             lblTitle.Font = new Font("Microsoft YaHei", 13, FontStyle.Bold);
             lblTitle.Bounds = new Rectangle(84, 22, 360, 30);
             Controls.Add(lblTitle);
@@ -72,7 +69,7 @@ namespace BrinoNix
                 sysInfo = "警告：本机 " + Cfg.OsText + "（" + Cfg.ArchText + "），低于 Windows 10，无法安装。";
             }
             Label lblDesc = new Label();
-            lblDesc.Text = (was
+            lblDesc.Text = (upgrading
                 ? "已检测到旧版本，将覆盖升级，配置文件与登录状态保留。"
                 : "将「足云管家」安装到本机，安装完成后桌面会生成程序图标。") + "\r\n" + sysInfo;
             lblDesc.Bounds = new Rectangle(84, 50, 372, 46);

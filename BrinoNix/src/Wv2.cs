@@ -77,20 +77,20 @@ namespace BrinoNix
             // With force set, the installer runs even when a version is already detected.
             if (!force && installedVer != null) return null;
             // 优先用安装包旁边的安装程序，没有再释放安装包内嵌的安装程序
-            string tmp = FindLocalInstaller();
-            string extracted = tmp;
-            if (extracted == null)
+            string localSetup = FindLocalInstaller();
+            string setupPath = localSetup;
+            if (setupPath == null)
             {
                 string extractError;
-                extracted = ExtractEmbedded(out extractError);
+                setupPath = ExtractEmbedded(out extractError);
                 if (extractError != null) return extractError;
-                if (extracted == null) return "安装包内未包含 WebView2 运行环境安装程序（WEBVIEW2SETUP 资源缺失）。";
+                if (setupPath == null) return "安装包内未包含 WebView2 运行环境安装程序（WEBVIEW2SETUP 资源缺失）。";
             }
             if (report != null) report(5, "正在安装 WebView2 运行环境（可能弹出「用户账户控制」，请点“是”授权）...");
             try
             {
                 // 以管理员身份启动，并轮询等待其结束
-                using (Process p = Process.Start(new ProcessStartInfo(extracted, "/silent /install")
+                using (Process p = Process.Start(new ProcessStartInfo(setupPath, "/silent /install")
                 { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden }))
                 {
                     if (p == null) return "无法启动 WebView2 安装程序。";
@@ -127,9 +127,9 @@ namespace BrinoNix
             }
             finally
             {
-                if (tmp == null && extracted != null)
+                if (localSetup == null && setupPath != null)
                 {
-                    try { File.Delete(extracted); } catch { }
+                    try { File.Delete(setupPath); } catch { }
                 }
             }
             // 安装结束后最多再等 30 秒确认已装
